@@ -273,8 +273,7 @@ namespace bl_test
             while (sp.IsOpen) ;
 
             sp.PortName = comboBox1.Text;
-            // Parse throws if the speed box text is not a number, for example when no setting has
-            // been stored.
+            // Parse throws if the speed box text is not a number.
             sp.BaudRate = Int32.Parse(comboBox2.Text);
 
 
