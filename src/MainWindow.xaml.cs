@@ -428,13 +428,13 @@ namespace bl_test
             }
             else
             {
-                // Only digits get past the preview filter, but a very long string still overflows
-                // UInt16 and throws here.
-                Dev_adr = UInt16.Parse(textBox13.Text);
+                // Only digits get past the preview filter; a number too long for UInt16 fails the
+                // parse and is capped like any other value above 255.
+                Dev_adr = UInt16.TryParse(textBox13.Text, out ushort adr) ? adr : (ushort)256;
                 if (Dev_adr > 255)
                 {
                     Dev_adr = 255;
-                    textBox13.Text = "1";
+                    textBox13.Text = "255";
                 }
             }
         }
