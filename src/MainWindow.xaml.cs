@@ -33,8 +33,8 @@ namespace bl_test
         private ushort Dev_adr = 1;
 
         /// <summary>
-        /// This is 1 while a frame has been sent and its reply is still being read. The timer sends
-        /// nothing until RunWorkerCompleted sets it back to 0.
+        /// This is 1 while a frame has been sent and its reply is still being read, and 2 while Тест
+        /// listens for a frame. The timer sends nothing until RunWorkerCompleted sets it back to 0.
         /// </summary>
         private static byte port_ans_req = 0;
 
@@ -132,11 +132,12 @@ namespace bl_test
         /// <summary>
         /// Runs on the UI thread once the reader finishes, and decides which handler gets the
         /// reply. Whatever the outcome, it releases the line and drops the request, so a failed
-        /// request is never retried.
+        /// request is never retried. A frame heard by Тест has no request: its sender stays null,
+        /// so it only shows its status, and the queue is left alone.
         /// </summary>
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            QStruct qs = req_queue.Peek();
+            QStruct qs = port_ans_req == 2 ? new QStruct() : req_queue.Peek();
             if (e.Cancelled)
             {
                 Ans_Error(qs.sender, (byte)sp_errors.TIMEOUT_ERROR);
@@ -160,11 +161,14 @@ namespace bl_test
                     if(message[3] == '8')
                         Ans_Error(qs.sender, (byte)sp_errors.ANS_ERROR);
                     else
-                        Ans_disp(qs.sender, message, qs.askadr, qs.cmd);
+                    {
+                        label28.Content = ok_str;
+                        if (port_ans_req == 1) Ans_disp(qs.sender, message, qs.askadr, qs.cmd);
+                    }
                 }
             }
+            if (port_ans_req == 1) req_queue.Dequeue();
             port_ans_req = 0;
-            req_queue.Dequeue();
         }
 
         /// <summary>
@@ -486,10 +490,11 @@ namespace bl_test
         }
 
         /// <summary>
-        /// Called for a timeout, LRC or exception reply, with err naming the kind.
+        /// Called for a timeout, LRC, worker error or exception reply, with err naming the kind.
         /// </summary>
         private void Ans_Error(object sender, byte err)
         {
+            label28.Content = sp_err_str[err];
             if(sender == find_dev_but)
                 find_dev_tb.Text = "Нет связи с прибором.";
             // The device does not reply to a broadcast write. The expected timeout is therefore
@@ -1044,6 +1049,8 @@ namespace bl_test
 
         private void test_click(object sender, RoutedEventArgs e)
         {
+            if (port_ans_req != 0) return;
+            port_ans_req = 2;
             message = "";
             backgroundWorker1.RunWorkerAsync();
         }
