@@ -95,19 +95,31 @@ namespace bl_test
             {
                 if (req_queue.Count > 0)
                 {
-                    // Throws away stray bytes left over from an earlier timeout, so they are not
-                    // taken as the start of this reply.
-                    sp.ReadExisting();
+                    try
+                    {
+                        // Throws away stray bytes left over from an earlier timeout, so they are not
+                        // taken as the start of this reply.
+                        sp.ReadExisting();
 
-                    comboBox1.IsEnabled = false;
-                    comboBox2.IsEnabled = false;
-                    textBox13.IsEnabled = false;
+                        comboBox1.IsEnabled = false;
+                        comboBox2.IsEnabled = false;
+                        textBox13.IsEnabled = false;
 
-                    QStruct qs = req_queue.Peek();
-                    // The LRC is appended here, at send time, so queued strings never carry it.
-                    string str = str_add_lrc(qs.str);
+                        QStruct qs = req_queue.Peek();
+                        // The LRC is appended here, at send time, so queued strings never carry it.
+                        string str = str_add_lrc(qs.str);
 
-                    sp.Write(str + "\r\n");
+                        sp.Write(str + "\r\n");
+                    }
+                    catch (Exception)
+                    {
+                        // The port is closed or gone, so nothing queued can be sent: the queue is
+                        // dropped and the head request's owner is told, as for a failed exchange.
+                        object owner = req_queue.Peek().sender;
+                        req_queue.Clear();
+                        Ans_Error(owner, (byte)sp_errors.BW_ERROR);
+                        return;
+                    }
 
                     // Set before the worker starts, so the next tick cannot send a second frame
                     // over this one.
@@ -490,7 +502,8 @@ namespace bl_test
         }
 
         /// <summary>
-        /// Called for a timeout, LRC, worker error or exception reply, with err naming the kind.
+        /// Called for a timeout, LRC, worker or port error, or an exception reply, with err naming
+        /// the kind.
         /// </summary>
         private void Ans_Error(object sender, byte err)
         {
