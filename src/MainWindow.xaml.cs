@@ -657,8 +657,9 @@ namespace bl_test
                                 }
                                 puc.te2.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0}", data_arr[1]);
                                 puc.te4.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0}", data_arr[3]);
-                                puc.te5.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0}", data_arr[4] / 10.0);
-                                puc.te6.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0}", data_arr[5] / 10.0);
+                                // te5 and te6 are 0x01C5 and 0x01C6, where Записать writes them.
+                                puc.te5.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0}", data_arr[5] / 10.0);
+                                puc.te6.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0}", data_arr[6] / 10.0);
                             }
                         }
                     }
