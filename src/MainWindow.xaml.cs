@@ -1107,15 +1107,17 @@ namespace bl_test
 
         /// <summary>
         /// Both writes go to broadcast. Speed is queued before address, and the speed value is the
-        /// combo index, not the baud rate.
+        /// combo index, not the baud rate. Nothing is sent while the new address box holds no number.
         /// </summary>
         private void set_adr_speed_but_Click(object sender, RoutedEventArgs e)
         {
+            if (!Int32.TryParse(adr_set_textbox.Text, out int new_adr)) return;
+
             //new device speed
             add_port_request(0x06, 0x0207, (ushort)speed_set_combo.SelectedIndex, set_adr_speed_but);
 
             //new device adr
-            add_port_request(0x06, 0x0204, (ushort)Int32.Parse(adr_set_textbox.Text), set_adr_speed_but);
+            add_port_request(0x06, 0x0204, (ushort)new_adr, set_adr_speed_but);
         }
 
         private void get_sens_data_Click(object sender, RoutedEventArgs e)
