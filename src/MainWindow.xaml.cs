@@ -1188,9 +1188,9 @@ namespace bl_test
                                 {
                                     ushort addr1 = 0x01B4;
                                     addr1 |= (ushort)(i << 10);
-                                    // Tenths: 25.3 is written as 253. Casting to ushort drops the
-                                    // fraction, and a negative value does not fit.
-                                    add_port_request(0x06, addr1, (ushort)(ft * 10), get_sens_data);
+                                    // Tenths, rounded: 25.3 is written as 253, and a negative value
+                                    // as its signed 16-bit form, as Ans_disp reads it back.
+                                    add_port_request(0x06, addr1, (ushort)(short)Math.Round(ft * 10), get_sens_data);
                                 }
                             }
                         }
@@ -1201,7 +1201,7 @@ namespace bl_test
                             {
                                 ushort addr3 = 0x01B5;
                                 addr3 |= (ushort)(i << 10);
-                                add_port_request(0x06, addr3, (ushort)(ft * 10), get_sens_data);
+                                add_port_request(0x06, addr3, (ushort)(short)Math.Round(ft * 10), get_sens_data);
                             }
                         }
                         else if (sens_type >= 19 && sens_type <= 22) // U or I in = out
@@ -1213,33 +1213,33 @@ namespace bl_test
                             {
                                 // The range ends are written in hundredths (4.5 → 450), the
                                 // coefficients as whole numbers, and the te5 and te6 values in
-                                // tenths.
+                                // tenths, each rounded and signed like the tCJ value above.
                                 float sfr = ft * 100;
-                                wr[0] = (ushort)sfr;
+                                wr[0] = (ushort)(short)Math.Round(sfr);
                             }
 
                             ft = 0;
                             if (float.TryParse(puc.te2.Text, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out ft))
-                                wr[1] = (ushort)ft;
+                                wr[1] = (ushort)(short)Math.Round(ft);
 
                             ft = 0;
                             if (float.TryParse(puc.te3.Text, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out ft))
                             {
                                 float sfr = ft * 100;
-                                wr[2] = (ushort)sfr;
+                                wr[2] = (ushort)(short)Math.Round(sfr);
                             }
 
                             ft = 0;
                             if (float.TryParse(puc.te4.Text, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out ft))
-                                wr[3] = (ushort)ft;
+                                wr[3] = (ushort)(short)Math.Round(ft);
 
                             ft = 0;
                             if (float.TryParse(puc.te5.Text, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out ft))
-                                wr1[0] = (ushort)(ft * 10);
+                                wr1[0] = (ushort)(short)Math.Round(ft * 10);
 
                             ft = 0;
                             if (float.TryParse(puc.te6.Text, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out ft))
-                                wr1[1] = (ushort)(ft * 10);
+                                wr1[1] = (ushort)(short)Math.Round(ft * 10);
 
                             ushort adr0 = 0x01C0;
                             adr0 |= (ushort)(i << 10);
