@@ -59,7 +59,7 @@ namespace bl_test
             InitializeComponent();
 
             string[] ports = System.IO.Ports.SerialPort.GetPortNames();
-            for (short i = 0; i < ports.Length; i++)
+            for (int i = 0; i < ports.Length; i++)
                 comboBox1.Items.Add(ports[i]);
 
             ReadSettings();
@@ -189,7 +189,6 @@ namespace bl_test
         /// </summary>
         public void backgroundWorker1_dowork(object sender, DoWorkEventArgs e)
         {
-            BackgroundWorker obj = sender as BackgroundWorker;  //объект класса bg
             bool run = true;
             while (run == true)
             {
@@ -227,18 +226,16 @@ namespace bl_test
         bool LRC_check(string str)
         {
             if (str.Length < 4) return false;
-            string ss = str;
-
-            ss = str.Remove(str.Length - 4);
+            string ss = str.Remove(str.Length - 4);
 
             if (ss.Length % 2 == 0) return false;
 
             byte calc_lrc = calc_LRC(ss);
 
             // The two LRC digits just before CR LF, e.g. "FB" gives 0xFB.
-            byte lrc = (byte)Hex2Dec(str[str.Length - 4]);
+            byte lrc = Hex2Dec(str[str.Length - 4]);
             lrc <<= 4;
-            lrc |= (byte)Hex2Dec(str[str.Length - 3]);
+            lrc |= Hex2Dec(str[str.Length - 3]);
 
 
             if (calc_lrc == lrc)
@@ -258,9 +255,9 @@ namespace bl_test
             int dd = 0;
             for (int i = 1; i < str.Length; i += 2)
             {
-                dd = (byte)Hex2Dec(str[i]);
+                dd = Hex2Dec(str[i]);
                 dd <<= 4;
-                dd += (byte)Hex2Dec(str[i + 1]);
+                dd += Hex2Dec(str[i + 1]);
 
                 ss += dd;
             }
@@ -536,7 +533,6 @@ namespace bl_test
         private void Ans_disp(object sender, string str, ushort ask_adr, ushort cmd)
         {
             int len = (Hex2Dec(str[5]) * 16 + Hex2Dec(str[6])) / 2;
-            int ans_cmd = (Hex2Dec(str[1]) * 16 + Hex2Dec(str[2])) / 2;
 
             int[] data_arr = new int[len];
 
@@ -573,8 +569,6 @@ namespace bl_test
                             if (cur_st != null)
                             {
                                 ((cur_st.Children[1] as StackPanel).Children[0] as ComboBox).SelectedIndex = data_arr[0];
-
-                                AddparamsUserControl puc = (cur_st.Children[1] as StackPanel).Children[1] as AddparamsUserControl;
                             }
                         }
                     }
@@ -677,7 +671,7 @@ namespace bl_test
                     get_sens_data.IsEnabled = false;
                     set_sens_data.IsEnabled = false;
 
-                    bar1.Visibility = Visibility.Visible; ;
+                    bar1.Visibility = Visibility.Visible;
                     bar1.Value = 0;
 
                     // The settings of every channel are queued right after identification, so the
@@ -699,11 +693,9 @@ namespace bl_test
                         add_port_request(0x03, SerNum, 0x0003, get_sens_data);
                     }
 
-                    var ascii_str = new System.Text.ASCIIEncoding();
                     System.Text.Encoding cp866 = System.Text.Encoding.GetEncoding(1251);
 
                     byte[] ss1 = new byte[26];
-                    str = string.Empty;
 
                     for (int i = 1; i < 12; i++)
                     {
@@ -721,8 +713,6 @@ namespace bl_test
                     {
                         str = str.Remove(str.IndexOf('_'));
                     }
-
-                    int devtype = data_arr[13];
 
                     find_dev_tb.Text = "Имя: " + str + "    Каналов: " + dev_chan_num.ToString();
                     // Row 0 of chan_data_stack is the header, so channel i is row i + 1 there but
@@ -909,7 +899,7 @@ namespace bl_test
                                 else
                                 {
                                     if (ctr == true)
-                                        str = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0}", (float)tt);
+                                        str = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0}", tt);
                                     else
                                         str = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0}", (float)tt / 10);
                                 }
@@ -1127,7 +1117,7 @@ namespace bl_test
                 get_sens_data.IsEnabled = false;
                 set_sens_data.IsEnabled = false;
 
-                bar1.Visibility = Visibility.Visible; ;
+                bar1.Visibility = Visibility.Visible;
                 bar1.Value = 0;
 
                 for (int i = 0; i < dev_chan_num; i++)
@@ -1159,7 +1149,7 @@ namespace bl_test
                 get_sens_data.IsEnabled = false;
                 set_sens_data.IsEnabled = false;
 
-                bar1.Visibility = Visibility.Visible; ;
+                bar1.Visibility = Visibility.Visible;
                 bar1.Value = 0;
                 for (int i = 0; i < dev_chan_num; i++)
                 {
@@ -1214,30 +1204,23 @@ namespace bl_test
                                 // The range ends are written in hundredths (4.5 → 450), the
                                 // coefficients as whole numbers, and the te5 and te6 values in
                                 // tenths, each rounded and signed like the tCJ value above.
-                                float sfr = ft * 100;
-                                wr[0] = (ushort)(short)Math.Round(sfr);
+                                wr[0] = (ushort)(short)Math.Round(ft * 100);
                             }
 
-                            ft = 0;
                             if (float.TryParse(puc.te2.Text, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out ft))
                                 wr[1] = (ushort)(short)Math.Round(ft);
 
-                            ft = 0;
                             if (float.TryParse(puc.te3.Text, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out ft))
                             {
-                                float sfr = ft * 100;
-                                wr[2] = (ushort)(short)Math.Round(sfr);
+                                wr[2] = (ushort)(short)Math.Round(ft * 100);
                             }
 
-                            ft = 0;
                             if (float.TryParse(puc.te4.Text, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out ft))
                                 wr[3] = (ushort)(short)Math.Round(ft);
 
-                            ft = 0;
                             if (float.TryParse(puc.te5.Text, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out ft))
                                 wr1[0] = (ushort)(short)Math.Round(ft * 10);
 
-                            ft = 0;
                             if (float.TryParse(puc.te6.Text, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out ft))
                                 wr1[1] = (ushort)(short)Math.Round(ft * 10);
 
