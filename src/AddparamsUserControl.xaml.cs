@@ -45,7 +45,7 @@ namespace bl_test
         private void te7_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ComboBox cb = sender as ComboBox;
-            // Sensor types at index 0 and 2 hide the tCJ row. Hiding it keeps its value and does
+            // Compensation modes 0 and 2 hide the tCJ row. Hiding it keeps its value and does
             // not change the grid layout.
             if (cb.SelectedIndex == 0 || cb.SelectedIndex == 2)
             {

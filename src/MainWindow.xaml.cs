@@ -24,7 +24,7 @@ namespace bl_test
         private string[] sp_err_str = { "CRC ERR", "Timeout", "BWerror", "Ошибка" };
 
         private DispatcherTimer dispatcherTimer = new DispatcherTimer();
-        private DispatcherTimer Timer1 = new DispatcherTimer();
+        private DispatcherTimer poll_timer = new DispatcherTimer();
 
         private Queue<QStruct> req_queue = new Queue<QStruct>();
 
@@ -78,9 +78,9 @@ namespace bl_test
             dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0, 100);
             dispatcherTimer.Start();
 
-            Timer1.Tick += Timer1_Tick;
-            // Timer1 drives live polling and is only started from the poll toggle.
-            Timer1.Interval = new TimeSpan(0, 0, 1);
+            poll_timer.Tick += poll_timer_Tick;
+            // poll_timer drives live polling and is only started from the poll toggle.
+            poll_timer.Interval = new TimeSpan(0, 0, 1);
         }
 
         /// <summary>
@@ -680,20 +680,20 @@ namespace bl_test
                     // processed on later timer ticks.
                     for (int i = 0; i < dev_chan_num; i++)
                     {
-                        ushort chan = 0x01B0;
-                        chan |= (ushort)(i << 10);
-                        add_port_request(0x03, chan, 0x0001, get_sens_data);
+                        ushort type_adr = 0x01B0;
+                        type_adr |= (ushort)(i << 10);
+                        add_port_request(0x03, type_adr, 0x0001, get_sens_data);
 
-                        ushort type = 0x01C0;
-                        type |= (ushort)(i << 10);
-                        add_port_request(0x03, type, 0x0007, get_sens_data);
+                        ushort scale_adr = 0x01C0;
+                        scale_adr |= (ushort)(i << 10);
+                        add_port_request(0x03, scale_adr, 0x0007, get_sens_data);
 
-                        ushort SerNum = 0x01B3;
-                        SerNum |= (ushort)(i << 10);
-                        add_port_request(0x03, SerNum, 0x0003, get_sens_data);
+                        ushort param_adr = 0x01B3;
+                        param_adr |= (ushort)(i << 10);
+                        add_port_request(0x03, param_adr, 0x0003, get_sens_data);
                     }
 
-                    System.Text.Encoding cp866 = System.Text.Encoding.GetEncoding(1251);
+                    System.Text.Encoding cp1251 = System.Text.Encoding.GetEncoding(1251);
 
                     byte[] ss1 = new byte[26];
 
@@ -704,7 +704,7 @@ namespace bl_test
                         ss1[i * 2] = (byte)tt;
                         ss1[i * 2 + 1] = (byte)dd;
                     }
-                    str = cp866.GetString(ss1);
+                    str = cp1251.GetString(ss1);
                     str = str.Replace("\0", string.Empty);
                     str = str.Replace(" ", string.Empty);
 
@@ -1034,10 +1034,10 @@ namespace bl_test
         private void Cb_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ComboBox cb = sender as ComboBox;
-            StackPanel sp = cb.Parent as StackPanel;
+            StackPanel vsp = cb.Parent as StackPanel;
 
             // Child 1 of the combo box's parent is the parameter panel added with it.
-            AddparamsUserControl puc = sp.Children[1] as AddparamsUserControl;
+            AddparamsUserControl puc = vsp.Children[1] as AddparamsUserControl;
             if(puc != null)
             {
                 change_visibility_of_entries(puc, cb.SelectedIndex);
@@ -1063,7 +1063,7 @@ namespace bl_test
         /// <summary>
         /// Adds one poll per second. If a reply takes longer than that, polls pile up in the queue.
         /// </summary>
-        private void Timer1_Tick(object sender, EventArgs e)
+        private void poll_timer_Tick(object sender, EventArgs e)
         {
             add_port_request(0x03, 0x0000, (ushort)dev_chan_num, Asking_toggle_but);
         }
@@ -1086,13 +1086,13 @@ namespace bl_test
             {
                 // The first poll is sent at once, without waiting a second for the timer.
                 add_port_request(0x03, 0x0000, (ushort)dev_chan_num, Asking_toggle_but);
-                Timer1.Start();
+                poll_timer.Start();
             }
         }
 
         private void Asking_toggle_but_Unchecked(object sender, RoutedEventArgs e)
         {
-            Timer1.Stop();
+            poll_timer.Stop();
         }
 
         /// <summary>
@@ -1122,17 +1122,17 @@ namespace bl_test
 
                 for (int i = 0; i < dev_chan_num; i++)
                 {
-                    ushort chan = 0x01B0;
-                    chan |= (ushort)(i << 10);
-                    add_port_request(0x03, chan, 0x0001, get_sens_data);
+                    ushort type_adr = 0x01B0;
+                    type_adr |= (ushort)(i << 10);
+                    add_port_request(0x03, type_adr, 0x0001, get_sens_data);
 
-                    ushort type = 0x01C0;
-                    type |= (ushort)(i << 10);
-                    add_port_request(0x03, type, 0x0007, get_sens_data);
+                    ushort scale_adr = 0x01C0;
+                    scale_adr |= (ushort)(i << 10);
+                    add_port_request(0x03, scale_adr, 0x0007, get_sens_data);
 
-                    ushort SerNum = 0x01B3;
-                    SerNum |= (ushort)(i << 10);
-                    add_port_request(0x03, SerNum, 0x0003, get_sens_data);
+                    ushort param_adr = 0x01B3;
+                    param_adr |= (ushort)(i << 10);
+                    add_port_request(0x03, param_adr, 0x0003, get_sens_data);
                 }
             }
         }
@@ -1153,15 +1153,15 @@ namespace bl_test
                 bar1.Value = 0;
                 for (int i = 0; i < dev_chan_num; i++)
                 {
-                    ushort chan = 0x01B0;
-                    chan |= (ushort)(i << 10);
+                    ushort type_adr = 0x01B0;
+                    type_adr |= (ushort)(i << 10);
 
                     StackPanel cur_st = dats_data_stack.Children[i] as StackPanel;
                     if (cur_st != null)
                     {
                         int sens_type = ((cur_st.Children[1] as StackPanel).Children[0] as ComboBox).SelectedIndex;
                         if (sens_type >= 0)
-                            add_port_request(0x06, chan, (ushort)sens_type, get_sens_data);
+                            add_port_request(0x06, type_adr, (ushort)sens_type, get_sens_data);
 
                         AddparamsUserControl puc = (cur_st.Children[1] as StackPanel).Children[1] as AddparamsUserControl;
 
@@ -1169,9 +1169,9 @@ namespace bl_test
                         {
                             ushort addr = 0x01B3;
                             addr |= (ushort)(i << 10);
-                            int pht = puc.te7.SelectedIndex;
-                            add_port_request(0x06, addr, (ushort)pht, get_sens_data);
-                            if (pht == 1)
+                            int comp_mode = puc.te7.SelectedIndex;
+                            add_port_request(0x06, addr, (ushort)comp_mode, get_sens_data);
+                            if (comp_mode == 1)
                             {
                                 float ft = 0;
                                 if (float.TryParse(puc.te8.Text, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out ft))
